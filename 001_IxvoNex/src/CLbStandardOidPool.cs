@@ -527,6 +527,15 @@ namespace IxvoNex
         public CLbRangeSetString inspectRanges(string prefix, string s, string e)
         {
             CLbRangeSetString cnt = new CLbRangeSetString();
+
+            // The free postfixes within s..e are returned and stay free, so nothing is saved.
+            mLock.Wait();
+            if (checkPrefix(prefix))
+            {
+                cnt = mReservedRanges[prefix].mRanges.getRange(s, e, false);
+            }
+            mLock.Release();
+
             return cnt;
         }
 
