@@ -285,7 +285,7 @@ namespace IxvoNex
             }
 
             #region saveToXml
-            private class RangesToXml : CLbRangeSetString.tEnum
+            internal class RangesToXml : CLbRangeSetString.tEnum
             {
                 private StringBuilder mSb;
                 public RangesToXml(StringBuilder sb)
