@@ -439,10 +439,11 @@ namespace IxvoNex
                     string[] fileArray = Directory.GetFiles(mStorageLocation, "*.range");
                     foreach (string a in fileArray)
                     {
-                        // Splitting on both backslash and dot gives the file name as the last two
-                        // tokens. For example, "dir\ABCD1234.range" yields "ABCD1234" and "range",
-                        // so the prefix is the second-to-last token.
-                        char[] stringSeparators = new char[] { '\\', '.' };
+                        // Splitting on backslash, slash (the separator Mono returns) and dot gives
+                        // the file name as the last two tokens. For example, "dir\ABCD1234.range"
+                        // or "dir/ABCD1234.range" yields "ABCD1234" and "range", so the prefix is
+                        // the second-to-last token.
+                        char[] stringSeparators = new char[] { '\\', '/', '.' };
                         string[] tokens = a.Split(stringSeparators);
                         // Keeps only files whose final token is exactly "range", whatever the
                         // search pattern matched.
