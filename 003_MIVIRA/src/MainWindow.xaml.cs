@@ -186,14 +186,15 @@ namespace MIVIRA
             String aStartPostfix = NewStartPostfix.Text;
             String aEndPostfix = NewEndPostfix.Text;
 
-            if(!String.IsNullOrEmpty(aPrefix) && !String.IsNullOrEmpty(aStartPostfix) && !String.IsNullOrEmpty(aEndPostfix))
+            if(!String.IsNullOrEmpty(aPrefix) && (!String.IsNullOrEmpty(aUrl) || (!String.IsNullOrEmpty(aStartPostfix) && !String.IsNullOrEmpty(aEndPostfix))))
             {
                 // Postfixes are compared in lower case; the prefix keeps the case it was typed in.
                 aStartPostfix = aStartPostfix.ToLower();
                 aEndPostfix = aEndPostfix.ToLower();
-                // All three values must be exactly 8 characters. The text boxes cap input at 8, so
-                // this only rejects shorter entries, e.g. "abc" gives the message.
-                if (aPrefix.Length != 8 || aStartPostfix.Length != 8 || aEndPostfix.Length != 8)
+                // The prefix must be exactly 8 characters, and without a URL both postfixes too;
+                // a server prefix gets its postfixes from the server. The text boxes cap input at
+                // 8, so this only rejects shorter entries, e.g. "abc" gives the message.
+                if (aPrefix.Length != 8 || (String.IsNullOrEmpty(aUrl) && (aStartPostfix.Length != 8 || aEndPostfix.Length != 8)))
                 {
                     MessageBox.Show("prefix and postfix need to contain exactly 8 characters each");
                     return;
