@@ -65,11 +65,12 @@ namespace IxvoNex
             args.TryGetValue("count", out count);
 
             string request = context.Request.Url.AbsolutePath;
+            bool get = request.EndsWith("/get");
             CLbRangeSetString ranges = new CLbRangeSetString();
             string desc = "";
             long cnt;
             uint postfix;
-            if (request.EndsWith("/get") == false && request.EndsWith("/put") == false)
+            if (get == false && request.EndsWith("/put") == false)
             {
                 desc = "unknown request, use get or put";
             }
@@ -77,15 +78,16 @@ namespace IxvoNex
             {
                 desc = "unknown prefix '" + prefix + "'";
             }
-            else if (request.EndsWith("/get"))
+            else if (get)
             {
+                ulong free = mPool.mReservedRanges[prefix].mRanges.getValuesCount();
                 if (Int64.TryParse(count, out cnt) == false || cnt < 1)
                 {
                     desc = "count must be a number of at least 1";
                 }
-                else if (mPool.mReservedRanges[prefix].mRanges.getValuesCount() < (ulong)cnt)
+                else if (free < (ulong)cnt)
                 {
-                    desc = "only " + mPool.mReservedRanges[prefix].mRanges.getValuesCount() + " postfixes free";
+                    desc = "only " + free + " postfixes free";
                 }
                 else
                 {
