@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading.Tasks;
 using IxvoNex;
 using Xunit;
 
@@ -50,5 +52,14 @@ public class CLbStandardOidPoolTests
         Assert.Empty(pool.mReservedRanges);
         Assert.Equal(0UL, pool.putRange("ABCD1234", "00000000", "000000ff").getValuesCount());
         Assert.False(pool.allocatePostfix("ABCD1234", 1));
+    }
+
+    [Fact]
+    public void AChangeThatFailsLeavesThePoolUsable()
+    {
+        CLbStandardOidPool pool = new CLbStandardOidPool(NewFolder());
+        pool.createPrefix("ABCD1234", "");
+        Assert.Throws<FormatException>(() => pool.putRange("ABCD1234", "0000000g", "0000000g"));
+        Assert.True(Task.Run(() => pool.putRange("ABCD1234", "00000000", "0000000f")).Wait(5000));
     }
 }

@@ -496,7 +496,8 @@ namespace IxvoNex
 
         /// <summary>
         /// With a count of one, putRange, getRange and getJunk run one at a time, together with
-        /// their save. The other public methods do not take this lock.
+        /// their save; the lock is released also when one of them throws. The other public
+        /// methods do not take this lock.
         /// </summary>
         private SemaphoreSlim mLock = new SemaphoreSlim(1);
 
@@ -531,11 +532,17 @@ namespace IxvoNex
 
             // The free postfixes within s..e are returned and stay free, so nothing is saved.
             mLock.Wait();
-            if (checkPrefix(prefix))
+            try
             {
-                cnt = mReservedRanges[prefix].mRanges.getRange(s, e, false);
+                if (checkPrefix(prefix))
+                {
+                    cnt = mReservedRanges[prefix].mRanges.getRange(s, e, false);
+                }
             }
-            mLock.Release();
+            finally
+            {
+                mLock.Release();
+            }
 
             return cnt;
         }
@@ -546,12 +553,18 @@ namespace IxvoNex
 
             // For an unknown prefix, the empty set is returned and nothing is saved.
             mLock.Wait();
-            if (checkPrefix(prefix))
+            try
             {
-                cnt = mReservedRanges[prefix].mRanges.putRange(s, e);
-                Save(prefix);
+                if (checkPrefix(prefix))
+                {
+                    cnt = mReservedRanges[prefix].mRanges.putRange(s, e);
+                    Save(prefix);
+                }
             }
-            mLock.Release();
+            finally
+            {
+                mLock.Release();
+            }
 
             return cnt;
         }
@@ -561,12 +574,18 @@ namespace IxvoNex
             CLbRangeSetString cnt = new CLbRangeSetString();
 
             mLock.Wait();
-            if (checkPrefix(prefix))
+            try
             {
-                cnt = mReservedRanges[prefix].mRanges.getRange(s, e);
-                Save(prefix);
+                if (checkPrefix(prefix))
+                {
+                    cnt = mReservedRanges[prefix].mRanges.getRange(s, e);
+                    Save(prefix);
+                }
             }
-            mLock.Release();
+            finally
+            {
+                mLock.Release();
+            }
 
             return cnt;
         }
@@ -576,12 +595,18 @@ namespace IxvoNex
             CLbRangeSetString cnt = new CLbRangeSetString();
 
             mLock.Wait();
-            if (checkPrefix(prefix))
+            try
             {
-                cnt = mReservedRanges[prefix].mRanges.getJunk(count);
-                Save(prefix);
+                if (checkPrefix(prefix))
+                {
+                    cnt = mReservedRanges[prefix].mRanges.getJunk(count);
+                    Save(prefix);
+                }
             }
-            mLock.Release();
+            finally
+            {
+                mLock.Release();
+            }
 
             return cnt;
         }
