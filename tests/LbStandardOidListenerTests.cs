@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using IxvoNex;
 using Xunit;
@@ -17,11 +18,7 @@ public class LbStandardOidListenerTests
         serverPool.putRange("ABCD1234", "00000000", "000000ff");
         CLbStandardOidPoolTests.Close(serverPool);
 
-        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        string url = "http://localhost:" + port + "/my_own_oids";
+        string url = FreeUrl();
         LbStandardOidListener server = new LbStandardOidListener(url, serverDir);
         new Thread(server.RunIt) { IsBackground = true }.Start();
 
@@ -44,6 +41,42 @@ public class LbStandardOidListenerTests
         // The server holds all 256 again, so it hands them out in one piece.
         Assert.True(client.allocatePostfix("ABCD1234", 256));
         Assert.Equal("cnt=256, src=" + url, client.mReservedRanges["ABCD1234"].ToString());
+    }
+
+    [Fact]
+    public void PostfixesHandedBackBeforeAFailedPutStayGone()
+    {
+        string url = FreeUrl();
+        HttpListener server = new HttpListener();
+        server.Prefixes.Add(url + "/");
+        server.Start();
+        new Thread(() =>
+        {
+            // Takes the first range back and refuses the second.
+            foreach (string status in new string[] { "ok", "error" })
+            {
+                HttpListenerContext c = server.GetContext();
+                byte[] buf = Encoding.UTF8.GetBytes("<standardoid status=\"" + status + "\" desc=\"refused\"></standardoid>");
+                c.Response.OutputStream.Write(buf, 0, buf.Length);
+                c.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+
+        CLbStandardOidPool client = new CLbStandardOidPool(CLbStandardOidPoolTests.NewFolder());
+        client.createPrefix("ABCD1234", url);
+        client.putRange("ABCD1234", "00000000", "0000000f");
+        client.putRange("ABCD1234", "00000020", "0000002f");
+        Assert.Contains("refused", Throws(() => client.releasePostfixes("ABCD1234")));
+        Assert.DoesNotContain("\"00000000\"", Saved(client.mReservedRanges["ABCD1234"]));
+    }
+
+    private static string FreeUrl()
+    {
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        return "http://localhost:" + port + "/my_own_oids";
     }
 
     // The pool keeps the file open and unshared, so it is read through the pool's own stream.

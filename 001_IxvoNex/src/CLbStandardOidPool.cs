@@ -689,10 +689,20 @@ namespace IxvoNex
         {
 			if (checkPrefix(prefix))
 			{
-				if (mReservedRanges[prefix].PutBackRequest())
+				try
 				{
+					if (mReservedRanges[prefix].PutBackRequest())
+					{
+						Save(prefix);
+						return true;
+					}
+				}
+				catch
+				{
+					// The ranges handed back before the failure are gone from memory, so the
+					// file must lose them too.
 					Save(prefix);
-					return true;
+					throw;
 				}
 				Console.WriteLine(mReservedRanges[prefix].mLastMessage);
 				return false;
