@@ -308,7 +308,7 @@ namespace IxvoNex
                 
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\" ?>");
-                sb.AppendLine("<standardoid prefix=\"" + mPrefix + "\" url=\"" + mUrl + "\">");
+                sb.AppendLine("<standardoid prefix=\"" + mPrefix + "\" url=\"" + System.Security.SecurityElement.Escape(mUrl) + "\">");
                 mRanges.enumRanges(new RangesToXml(sb));
                 sb.AppendLine("</standardoid>");
 
@@ -747,12 +747,14 @@ namespace IxvoNex
                 else
                 {
                     // A second load of the same prefix replaces the entry held in the dictionary.
+                    mReservedRanges[prefix].Dispose();
                     mReservedRanges[prefix] = r;
                 }
             }
             else
             {
                 Console.WriteLine(prefix + " error: " + r.mLastMessage);
+                r.Dispose();
             }
         }
     }
