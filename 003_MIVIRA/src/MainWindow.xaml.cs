@@ -52,6 +52,7 @@ namespace MIVIRA
             {
                 try
                 {
+                    ReleaseOidPool();
                     mOidPoolOffLine = new CLbStandardOidPool(mLocation);
                     ListMasterPrefix.ItemsSource = mOidPoolOffLine.mReservedRanges;
                     ListMasterPrefix.IsSynchronizedWithCurrentItem = true;
@@ -128,8 +129,24 @@ namespace MIVIRA
             }
             else
             {
+                ReleaseOidPool();
                 mOidPoolOffLine = null;
                 ListMasterPrefix.ItemsSource = null;
+            }
+        }
+
+        /// <summary>
+        /// Closes the .range files of the pool about to be dropped; each stays held without
+        /// sharing until then, so a new pool on the same folder could not open it.
+        /// </summary>
+        private void ReleaseOidPool()
+        {
+            if (mOidPoolOffLine != null)
+            {
+                foreach (CLbStandardOidPool.tReserved r in mOidPoolOffLine.mReservedRanges.Values)
+                {
+                    r.Dispose();
+                }
             }
         }
 
@@ -201,7 +218,11 @@ namespace MIVIRA
                 }
                 else
                 {
-                    
+                    // Selecting the New tab drops the pool, so it is opened again here.
+                    if (mOidPoolOffLine == null)
+                    {
+                        mOidPoolOffLine = new CLbStandardOidPool(mLocation);
+                    }
                     if( mOidPoolOffLine.checkPrefix(aPrefix) == false)
                     {
                         if (mOidPoolOffLine.createPrefix(aPrefix, aUrl) == true)
@@ -210,7 +231,14 @@ namespace MIVIRA
                             // gets its postfixes from the server.
                             if (String.IsNullOrEmpty(aUrl))
                             {
-                                mOidPoolOffLine.putRange(aPrefix, aStartPostfix, aEndPostfix);
+                                try
+                                {
+                                    mOidPoolOffLine.putRange(aPrefix, aStartPostfix, aEndPostfix);
+                                }
+                                catch (Exception theException)
+                                {
+                                    MessageBox.Show(theException.Message);
+                                }
                             }
                         }
                         else
@@ -255,8 +283,11 @@ namespace MIVIRA
         private void RemOK_Click(object sender, RoutedEventArgs e)
         {
             String aPrefix = RemPrefix.Text;
-            // Assumes a prefix is selected; the cast of a null SelectedItem to a KeyValuePair
-            // throws.
+            // With no prefix selected, e.g. once the last one is removed, there is nothing to do.
+            if (ListMasterPrefix.SelectedItem == null)
+            {
+                return;
+            }
             KeyValuePair<String, CLbStandardOidPool.tReserved> hj = (KeyValuePair<String, CLbStandardOidPool.tReserved>)ListMasterPrefix.SelectedItem;
             String anUrl = hj.Value.mUrl;
             String aWarning;
