@@ -55,11 +55,12 @@ public class CLbStandardOidPoolTests
     }
 
     [Fact]
-    public void AChangeThatFailsLeavesThePoolUsable()
+    public async Task AChangeThatFailsLeavesThePoolUsable()
     {
         CLbStandardOidPool pool = new CLbStandardOidPool(NewFolder());
         pool.createPrefix("ABCD1234", "");
         Assert.Throws<FormatException>(() => pool.putRange("ABCD1234", "0000000g", "0000000g"));
-        Assert.True(Task.Run(() => pool.putRange("ABCD1234", "00000000", "0000000f")).Wait(5000));
+        Task next = Task.Run(() => pool.putRange("ABCD1234", "00000000", "0000000f"));
+        Assert.Same(next, await Task.WhenAny(next, Task.Delay(5000)));
     }
 }
