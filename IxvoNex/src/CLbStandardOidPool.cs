@@ -82,7 +82,7 @@ namespace IxvoNex
             /// Returns the root "standardoid" element, or null. On null, mLastMessage holds either
             /// the load error or the missing-element text.
             /// </summary>
-            private XmlNode saveXmlRequest(string url)
+            private XmlNode sendXmlRequest(string url)
             {
                 XmlNode node = null;
                 XmlDocument doc = new XmlDocument();
@@ -142,7 +142,7 @@ namespace IxvoNex
                 {
                     requestUrl = mUrl + "/get?prefix=" + mPrefix + ",count=" + String.Format("{0}", cnt);
                 }
-                XmlNode node = saveXmlRequest(requestUrl);
+                XmlNode node = sendXmlRequest(requestUrl);
                 if (node != null)
                 {
                     string p = null, s = null, e = null;
@@ -205,8 +205,7 @@ namespace IxvoNex
                 // Callers see false only when no URL is set.
                 if (res == false)
                 {
-                    Exception e = new Exception(mLastMessage);
-                    throw e;
+                    throw new Exception(mLastMessage);
                 }
                 return res;
             }
@@ -238,7 +237,7 @@ namespace IxvoNex
                     {
                         requestUrl = mUrl + "/put?prefix=" + mPrefix + ",start=" + p.Key + ",end=" + p.Value;
                     }
-                    XmlNode node = saveXmlRequest(requestUrl);
+                    XmlNode node = sendXmlRequest(requestUrl);
                     if (node != null)
                     {
                         string status = null;
@@ -270,7 +269,7 @@ namespace IxvoNex
                     }
                     else
                     {
-                        // Here saveXmlRequest has already stored the reason in mLastMessage.
+                        // Here sendXmlRequest has already stored the reason in mLastMessage.
                         res = false;
                         break;
                     }
@@ -278,8 +277,7 @@ namespace IxvoNex
 
                 if (res == false)
                 {
-                    Exception e = new Exception(mLastMessage);
-                    throw e;
+                    throw new Exception(mLastMessage);
                 }
                 return res;
             }
@@ -323,14 +321,13 @@ namespace IxvoNex
 
             public bool LoadFromXml()
             {
-                Stream idEncryptedDataFile = mStream;
                 mLastMessage = "";
                 XmlDocument doc = new XmlDocument();
                 try
                 {
                     // Reads from the stream's current position, which is zero just after opening.
                     // A freshly created, empty file fails here, so the method returns false.
-                    doc.Load(idEncryptedDataFile);
+                    doc.Load(mStream);
                 }
                 catch (Exception e)
                 {
