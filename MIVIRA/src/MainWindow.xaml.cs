@@ -64,9 +64,9 @@ namespace MIVIRA
                         ListMasterPrefix.SelectedIndex = 0;
                     }
                 }
-                catch (Exception theExeption)
+                catch (Exception theException)
                 {
-                    MessageBox.Show(theExeption.Message);
+                    MessageBox.Show(theException.Message);
                     this.Close();
                 }
             }
@@ -163,15 +163,14 @@ namespace MIVIRA
             System.Windows.Controls.ListBox aListBox = (System.Windows.Controls.ListBox)sender;
             if (aListBox.SelectedItem != null)
             {
-                string s1 = aListBox.SelectedItem.ToString();
                 // Items come from mReservedRanges, so each item is a KeyValuePair keyed by prefix;
                 // the list shows the Key through DisplayMemberPath.
-                KeyValuePair<String, CLbStandardOidPool.tReserved> hj = (KeyValuePair<String, CLbStandardOidPool.tReserved>)aListBox.SelectedItem;
+                KeyValuePair<String, CLbStandardOidPool.tReserved> anEntry = (KeyValuePair<String, CLbStandardOidPool.tReserved>)aListBox.SelectedItem;
 
 
                 // A prefix without a server URL is a local range, so Get and Put are disabled for
                 // it; only prefixes with a URL can allocate or release.
-                if (String.IsNullOrEmpty(hj.Value.mUrl))
+                if (String.IsNullOrEmpty(anEntry.Value.mUrl))
                 {
                     TabNew.IsEnabled = true;
                     TabRemove.IsEnabled = true;
@@ -189,9 +188,9 @@ namespace MIVIRA
                     GetOK.IsEnabled = true;
                     PutOK.IsEnabled = true;
                 }
-                RemPrefix.Text = hj.Value.mPrefix;
-                GetPrefix.Text = hj.Value.mPrefix;
-                PutPrefix.Text = hj.Value.mPrefix;
+                RemPrefix.Text = anEntry.Value.mPrefix;
+                GetPrefix.Text = anEntry.Value.mPrefix;
+                PutPrefix.Text = anEntry.Value.mPrefix;
 
             }
         }
@@ -288,8 +287,8 @@ namespace MIVIRA
             {
                 return;
             }
-            KeyValuePair<String, CLbStandardOidPool.tReserved> hj = (KeyValuePair<String, CLbStandardOidPool.tReserved>)ListMasterPrefix.SelectedItem;
-            String anUrl = hj.Value.mUrl;
+            KeyValuePair<String, CLbStandardOidPool.tReserved> anEntry = (KeyValuePair<String, CLbStandardOidPool.tReserved>)ListMasterPrefix.SelectedItem;
+            String anUrl = anEntry.Value.mUrl;
             String aWarning;
             if(String.IsNullOrEmpty(anUrl))
             {
