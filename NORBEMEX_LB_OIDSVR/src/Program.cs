@@ -12,12 +12,12 @@ namespace NORBEMEX_LB_OIDSVR {
 			lProgram.program(args);
 		}
 
-		private void cr() {
+		private void Copyright() {
 			Console.WriteLine("NORBEMEX Pro Standardoid Server. (copyright Sample Software Ltd 2016-2020)");
 		}
 
 		private void Usage() {
-			cr();
+			Copyright();
 			Console.WriteLine("Usage:");
 			Console.WriteLine("");
 			Console.WriteLine("  NORBEMEX_Pro_OIDServer <Url to Listen> <Path to Database Files>");
@@ -34,7 +34,7 @@ namespace NORBEMEX_LB_OIDSVR {
 				return;
 			}
 
-			cr();
+			Copyright();
 
 			mServiceUrl = args[0];
 			mLocation = args[1];
